@@ -126,7 +126,7 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                                 MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
 
-                                byte[] docBuffer = ms.GetBuffer();
+                                byte[] docBuffer = ms.ToArray();
                                 if (OutputFiles == string.Empty)
                                 {
                                     OutputFiles = Convert.ToBase64String(docBuffer);
@@ -158,7 +158,7 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                                     MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
 
-                                    byte[] docBuffer = ms.GetBuffer();
+                                    byte[] docBuffer = ms.ToArray();
                                     if (OutputFiles == string.Empty)
                                     {
                                         OutputFiles = Convert.ToBase64String(docBuffer);
@@ -205,7 +205,7 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                                         MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
 
-                                        byte[] docBuffer = ms.GetBuffer();
+                                        byte[] docBuffer = ms.ToArray();
                                         if (OutputFiles == string.Empty)
                                         {
                                             OutputFiles = Convert.ToBase64String(docBuffer);
@@ -261,7 +261,7 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                                             MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
 
-                                            byte[] docBuffer = ms.GetBuffer();
+                                            byte[] docBuffer = ms.ToArray();
                                             tempBuffer = Convert.ToBase64String(docBuffer);
                                         }
                                         caseFlag++;
@@ -288,7 +288,7 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                                 MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
 
-                                byte[] docBuffer = ms.GetBuffer();
+                                byte[] docBuffer = ms.ToArray();
                                 tempBuffer = Convert.ToBase64String(docBuffer);
                             }
                             }
