@@ -71,17 +71,13 @@ namespace ESignActiveX.Tests
         }
 
         [Fact]
-        public void SignsAnUnsignedFileInFieldSignatureOnTheLastPage()
+        public void SignsAnUnsignedFileInSignatureOnTheLastPageThenASignedOneInSignatureDouble()
         {
-            TestPdf.Signature signature = TestPdf.Signatures(SignFile(TestPdf.Make(2))).Single();
+            byte[] once = SignFile(TestPdf.Make(2));
+            TestPdf.Signature signature = TestPdf.Signatures(once).Single();
             Assert.Equal("Signature", signature.Field);
             Assert.Equal(2, signature.Page);
-        }
-
-        [Fact]
-        public void SignsAFileSignedInSignatureAgainInSignatureDouble()
-        {
-            byte[] twice = SignFile(SignFile(TestPdf.Make(2)));
+            byte[] twice = SignFile(once);
             Assert.Equal(new[] { "Signature", "SignatureDouble" }, TestPdf.Signatures(twice).Select(s => s.Field));
             Assert.Equal(twice.Length, TestPdf.Signatures(twice).Max(s => s.End));
         }
