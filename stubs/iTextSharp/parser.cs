@@ -1,6 +1,11 @@
 // Stands in for iTextSharp 5 (iTextSharp.text.pdf.parser), which no registry here serves:
-// only the members that ESignActiveX calls. The words PdfPig finds on a page are the text chunks.
+// only the members that ESignActiveX calls. A text chunk is a run of PdfPig's letters on a page, each
+// starting where the one before it ended, as one string shown by the page's content draws them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
 
 namespace iTextSharp.text.pdf.parser
 {
@@ -44,28 +49,28 @@ namespace iTextSharp.text.pdf.parser
 
     public class TextRenderInfo
     {
-        private Word word;
+        private List<Letter> letters;
 
-        internal TextRenderInfo(Word word)
+        internal TextRenderInfo(List<Letter> letters)
         {
-            this.word = word;
+            this.letters = letters;
         }
 
-        public string GetText() { return word.Text; }
+        public string GetText() { return string.Concat(letters.Select(l => l.Value)); }
 
         public LineSegment GetDescentLine()
         {
-            return Line(word.BoundingBox.Bottom);
+            return Line(letters.Min(l => l.GlyphRectangle.Bottom));
         }
 
         public LineSegment GetAscentLine()
         {
-            return Line(word.BoundingBox.Top);
+            return Line(letters.Max(l => l.GlyphRectangle.Top));
         }
 
         private LineSegment Line(double y)
         {
-            return new LineSegment(new Vector((float)word.BoundingBox.Left, (float)y), new Vector((float)word.BoundingBox.Right, (float)y));
+            return new LineSegment(new Vector((float)letters[0].StartBaseLine.X, (float)y), new Vector((float)letters[letters.Count - 1].EndBaseLine.X, (float)y));
         }
     }
 
@@ -73,11 +78,26 @@ namespace iTextSharp.text.pdf.parser
     {
         public static string GetTextFromPage(PdfReader reader, int pageNumber, ITextExtractionStrategy strategy)
         {
-            foreach (Word word in reader.Document.GetPage(pageNumber).GetWords())
+            List<Letter> chunk = new List<Letter>();
+            foreach (Letter letter in reader.Document.GetPage(pageNumber).Letters)
             {
-                strategy.RenderText(new TextRenderInfo(word));
+                if (chunk.Count > 0 && !Touches(chunk[chunk.Count - 1].EndBaseLine, letter.StartBaseLine))
+                {
+                    strategy.RenderText(new TextRenderInfo(chunk));
+                    chunk = new List<Letter>();
+                }
+                chunk.Add(letter);
+            }
+            if (chunk.Count > 0)
+            {
+                strategy.RenderText(new TextRenderInfo(chunk));
             }
             return strategy.GetResultantText();
+        }
+
+        private static bool Touches(PdfPoint end, PdfPoint start)
+        {
+            return Math.Abs(end.X - start.X) < 0.5 && Math.Abs(end.Y - start.Y) < 0.5;
         }
     }
 }
