@@ -56,6 +56,7 @@ public class MyLocationTextExtractionStrategy : ITextExtractionStrategy {
 
 
     public String GetResultantText() {
+        result.Clear();
          //Loop through the list so that all matched texts could be collected together in one string                
         foreach (var kvp in myPoints){
             StringBuilder obj = kvp.Text;
@@ -74,7 +75,7 @@ public class MyLocationTextExtractionStrategy : ITextExtractionStrategy {
             float cordX = float.Parse(parts[1]);
             float cordY = float.Parse(parts[2].TrimEnd('}'));
 
-            if( !((start[Vector.I2] > cordY) || (end[Vector.I2]<cordY)) && !(cordX < 256))
+            if( !((start[Vector.I2] > cordY) || (end[Vector.I2]<cordY)) && (cordX < 256))
                 return true;
         }
         return false;

@@ -69,7 +69,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                 
                 Org.BouncyCastle.X509.X509Certificate[] chainx = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(cert1.RawData) };
                
-                IExternalSignature pkx = new X509Certificate2Signature( cert1 , "SHA-1" );
+                IExternalSignature pkx = new X509Certificate2Signature( cert1 , "SHA-256" );
 
                 string[] array = Valueoffile.Split('$');
 
@@ -87,7 +87,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                     List<string> signatureNames = fields.GetSignatureNames();
                     if (signatureNames.Count > 0)
                     {
-                        if (signatureNames[0].Substring(0, signatureNames[0].Length-1) == "Signature")
+                        if (signatureNames[0].Substring(0, signatureNames[0].Length-1) == "Signature" || signatureNames[0] == "Signature")
                         {                      
                         int numofpages = reader.NumberOfPages;
 
@@ -103,7 +103,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                         String text2 = iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, pagenumber, its);
                         
                         foreach (var kvp in its.myPoints) {
-                            if (kvp.Text.ToString().Contains("Officer ESign")) {
+                            if (caseFlag == 0 && kvp.Text.ToString().Contains("Officer ESign")) {
 
                                 Lft = kvp.Rect.Left;
                                 Rgt = kvp.Rect.Right;
@@ -188,6 +188,8 @@ ComDefaultInterface(typeof(IESignPDF))]
                                     Rgt = kvp.Rect.Right;
                                     Bmt = kvp.Rect.Bottom;
                                     Tp = kvp.Rect.Top;
+                                }
+                            }
 
                                     using (MemoryStream ms = new MemoryStream())
                                     {
@@ -200,7 +202,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                         appearance.SignatureGraphic = iTextSharp.text.Image.GetInstance(imageBytes);
                                         appearance.Reason = Desingation;
                                         appearance.Location = Location;
-                                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), reader.NumberOfPages, "SignatureAgain");
+                                        appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), 1, "SignatureAgain");
                                         appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
                                         MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
@@ -215,8 +217,6 @@ ComDefaultInterface(typeof(IESignPDF))]
                                             OutputFiles = OutputFiles + '$' + Convert.ToBase64String(docBuffer);
                                         }
                                     }
-                                }
-                            }
                         }
 
                     }
@@ -333,18 +333,19 @@ ComDefaultInterface(typeof(IESignPDF))]
             X509CertificateParser cp = new X509CertificateParser();
             Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(cert.RawData) };
 
-            IExternalSignature pk = new X509Certificate2Signature(cert, "SHA-1");
+            IExternalSignature pk = new X509Certificate2Signature(cert, "SHA-256");
 
             PdfReader reader = new PdfReader(SourceFile);
 
-            FileStream fs = new FileStream(destinationFile, FileMode.Create);
+            using (FileStream fs = new FileStream(destinationFile, FileMode.Create))
+            {
             PdfStamper stamper = PdfStamper.CreateSignature(reader, fs, '\0', null, true);
 
             iTextSharp.text.pdf.AcroFields fields = reader.AcroFields;
 
             List<string> signatureNames = fields.GetSignatureNames();
 
-            if (signatureNames.Count > 0)
+            if (signatureNames.Contains("Signature"))
             {
                 foreach (string names in signatureNames)
                 {
@@ -371,6 +372,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                 appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
                 MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
             }
+            }
             return "1";
         }
 
@@ -384,6 +386,10 @@ ComDefaultInterface(typeof(IESignPDF))]
 
             X509Certificate2Collection collection1 = X509Certificate2UI.SelectFromCollection(signcert,
                 "Test Certificate Select", "Select a certificate from the following list to get information on that certificate", X509SelectionFlag.MultiSelection);
+            if (collection1.Count == 0)
+            {
+                return "-1";
+            }
             X509Certificate2 cert1 = new X509Certificate2();
 
             cert1 = collection1[0];

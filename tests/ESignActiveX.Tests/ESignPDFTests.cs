@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Org.BouncyCastle.Cms;
 using Xunit;
 
 namespace ESignActiveX.Tests
@@ -47,6 +48,7 @@ namespace ESignActiveX.Tests
                     Assert.Equal(new[] { TestStore.Signer.Subject, TestStore.Signer.Issuer, TestStore.Signer.SerialNumber, TestStore.Signer.Thumbprint },
                         parts.Take(4));
                 });
+                TestStore.Empty(() => Assert.Equal("-1", control.Certificate("")));
             }
         }
     }
@@ -80,6 +82,14 @@ namespace ESignActiveX.Tests
             byte[] twice = SignFile(once);
             Assert.Equal(new[] { "Signature", "SignatureDouble" }, TestPdf.Signatures(twice).Select(s => s.Field));
             Assert.Equal(twice.Length, TestPdf.Signatures(twice).Max(s => s.End));
+            Assert.All(TestPdf.Signatures(twice), s => Assert.Equal(CmsSignedGenerator.DigestSha256, s.Digest));
+        }
+
+        [Fact]
+        public void SignsAFileSignedInAnotherFieldInSignature()
+        {
+            byte[] signed = SignFile(TestPdf.SignedIn(TestPdf.Make(1), "Approval"));
+            Assert.Equal(new[] { "Approval", "Signature" }, TestPdf.Signatures(signed).Select(s => s.Field));
         }
 
         [Fact]
@@ -117,7 +127,18 @@ namespace ESignActiveX.Tests
                 Assert.Equal("Drawing Officer", signature.Reason);
                 Assert.Equal("New Delhi", signature.Location);
                 Assert.Equal(pdf.Length, signature.End);
+                Assert.Equal(CmsSignedGenerator.DigestSha256, signature.Digest);
             }
+        }
+
+        [Fact]
+        public void SignsAtEachDDOLabelThenOnceAtTheFirstOfficerLabel()
+        {
+            byte[] ddo = Convert.FromBase64String(PDFSigner(Convert.ToBase64String(TestPdf.Make(2, TestPdf.Labels)), TestStore.Signer.Thumbprint).Single());
+            Assert.Equal(new int?[] { 1, 2 }, TestPdf.Signatures(ddo).Select(s => s.Page));
+            byte[] officer = Convert.FromBase64String(PDFSigner(Convert.ToBase64String(ddo), TestStore.Signer.Thumbprint).Single());
+            Assert.Equal(new[] { "Signature0", "Signature1", "SignatureAgain" }, TestPdf.Signatures(officer).Select(s => s.Field));
+            Assert.Equal(1, TestPdf.Signatures(officer)[2].Page);
         }
 
         [Fact]
@@ -127,6 +148,17 @@ namespace ESignActiveX.Tests
             byte[] signed = Convert.FromBase64String(PDFSigner(Convert.ToBase64String(pdf), TestStore.Signer.Thumbprint).Single());
             Assert.Equal(new[] { "Signature1", "SignatureAgain" }, TestPdf.Signatures(signed).Select(s => s.Field));
             Assert.Equal(2, TestPdf.Signatures(signed)[1].Page);
+            string own = PDFSigner(Convert.ToBase64String(TestPdf.Make(2)), TestStore.Signer.Thumbprint).Single();
+            signed = Convert.FromBase64String(PDFSigner(own, TestStore.Signer.Thumbprint).Single());
+            Assert.Equal(new[] { "Signature", "SignatureAgain" }, TestPdf.Signatures(signed).Select(s => s.Field));
+        }
+
+        [Fact]
+        public void AddsSignatureAgainToASelfAttestedPdfWithoutTheOfficerLabel()
+        {
+            byte[] pdf = TestPdf.SignedIn(TestPdf.Make(1), "525057556020_SelfAttested");
+            byte[] signed = Convert.FromBase64String(PDFSigner(Convert.ToBase64String(pdf), TestStore.Signer.Thumbprint).Single());
+            Assert.Equal(new[] { "525057556020_SelfAttested", "SignatureAgain" }, TestPdf.Signatures(signed).Select(s => s.Field));
         }
 
         [Fact]

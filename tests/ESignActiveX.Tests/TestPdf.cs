@@ -21,17 +21,20 @@ namespace ESignActiveX.Tests
     {
         public class Signature
         {
-            public string Field, Reason, Location;
+            public string Field, Reason, Location, Digest;
             public int? Page;
             public long End;
         }
 
-        public static byte[] Make(int pages)
+        /// <summary>The labels that a signature is placed on, each where the control's word list looks for it.</summary>
+        public const string Labels = " BT /F1 12 Tf 100 570 Td (Digital ESign of DDO) Tj 16 21 Td (Officer ESign) Tj ET";
+
+        public static byte[] Make(int pages, string labels = "")
         {
             List<string> objects = new List<string> { "<</Type/Catalog/Pages 2 0 R>>",
                 "<</Type/Pages/Count " + pages + "/Kids[" + string.Join(" ", Enumerable.Range(0, pages).Select(i => (4 + i) + " 0 R")) + "]>>",
                 "<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>" };
-            string text = "BT /F1 12 Tf 72 700 Td (Officer ESign) Tj" + string.Concat(Enumerable.Repeat(" 0 -1 Td (a line of the letter) Tj", 1200)) + " ET";
+            string text = "BT /F1 12 Tf 72 700 Td (Officer ESign) Tj" + string.Concat(Enumerable.Repeat(" 0 -1 Td (a line of the letter) Tj", 1200)) + " ET" + labels;
             for (int i = 0; i < pages; i++)
             {
                 objects.Add("<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]/Resources<</Font<</F1 3 0 R>>>>/Contents " + (4 + pages) + " 0 R>>");
@@ -86,7 +89,7 @@ namespace ESignActiveX.Tests
                     Assert.Equal(TestStore.Signer.RawData, certificate.GetEncoded());
                     Assert.True(signer.Verify(certificate));
                     signatures.Add(new Signature { Field = field.Information.PartialName, Page = field.PageNumber, End = range[2] + range[3],
-                        Reason = Text(value, "Reason"), Location = Text(value, "Location") });
+                        Reason = Text(value, "Reason"), Location = Text(value, "Location"), Digest = signer.DigestAlgOid });
                 }
             }
             return signatures;
