@@ -50,26 +50,26 @@ ComDefaultInterface(typeof(IESignPDF))]
                 X509Certificate2Collection fCollection = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, false);
 
                 //This will open a dialog box asking for a certificate
-                X509Certificate2Collection collection1 = X509Certificate2UI.SelectFromCollection(fCollection,
+                X509Certificate2Collection collection = X509Certificate2UI.SelectFromCollection(fCollection,
                     "Test Certificate Select", "Select a certificate from the following list to get information on that certificate", X509SelectionFlag.MultiSelection);
-                X509Certificate2 cert1 = new X509Certificate2();
-                cert1 = collection1[0];
-                RSACryptoServiceProvider rsaCryptoProviderx = null;
-                foreach (X509Certificate2 x509 in collection1)
+                X509Certificate2 cert = new X509Certificate2();
+                cert = collection[0];
+                RSACryptoServiceProvider rsaCryptoProvider = null;
+                foreach (X509Certificate2 x509 in collection)
                 {
-                    rsaCryptoProviderx = (RSACryptoServiceProvider)x509.PrivateKey;
+                    rsaCryptoProvider = (RSACryptoServiceProvider)x509.PrivateKey;
                 }
 
-                if (rsaCryptoProviderx == null)
+                if (rsaCryptoProvider == null)
                 {
                     return "-2";
                 }
 
                 X509CertificateParser cp = new X509CertificateParser();
                 
-                Org.BouncyCastle.X509.X509Certificate[] chainx = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(cert1.RawData) };
+                Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(cert.RawData) };
                
-                IExternalSignature pkx = new X509Certificate2Signature( cert1 , "SHA-256" );
+                IExternalSignature pk = new X509Certificate2Signature( cert , "SHA-256" );
 
                 string[] array = Valueoffile.Split('$');
 
@@ -124,7 +124,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                 appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt,Rgt,Tp+30), pagenumber, "SignatureAgain");
                                 appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
-                                MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
+                                MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
 
                                 byte[] docBuffer = ms.ToArray();
                                 if (OutputFiles == string.Empty)
@@ -156,7 +156,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                     appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), reader.NumberOfPages, "SignatureAgain");
                                     appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
-                                    MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
+                                    MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
 
                                     byte[] docBuffer = ms.ToArray();
                                     if (OutputFiles == string.Empty)
@@ -205,7 +205,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                         appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), 1, "SignatureAgain");
                                         appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
-                                        MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
+                                        MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
 
                                         byte[] docBuffer = ms.ToArray();
                                         if (OutputFiles == string.Empty)
@@ -259,7 +259,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                             appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), pagenumber, "Signature" + System.Convert.ToString(caseFlag));
                                             appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
-                                            MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
+                                            MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
 
                                             byte[] docBuffer = ms.ToArray();
                                             tempBuffer = Convert.ToBase64String(docBuffer);
@@ -286,7 +286,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                                 appearance.SetVisibleSignature(new iTextSharp.text.Rectangle(Lft, Bmt, Rgt, Tp + 30), reader.NumberOfPages, "Signature");
                                 appearance.SignatureRenderingMode = PdfSignatureAppearance.RenderingMode.GRAPHIC;
 
-                                MakeSignature.SignDetached(appearance, pkx, chainx, null, null, null, 0, CryptoStandard.CMS);
+                                MakeSignature.SignDetached(appearance, pk, chain, null, null, null, 0, CryptoStandard.CMS);
 
                                 byte[] docBuffer = ms.ToArray();
                                 tempBuffer = Convert.ToBase64String(docBuffer);
@@ -384,17 +384,17 @@ ComDefaultInterface(typeof(IESignPDF))]
             X509Certificate2Collection certificatesx = store.Certificates;
             X509Certificate2Collection signcert = certificatesx.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
 
-            X509Certificate2Collection collection1 = X509Certificate2UI.SelectFromCollection(signcert,
+            X509Certificate2Collection collection = X509Certificate2UI.SelectFromCollection(signcert,
                 "Test Certificate Select", "Select a certificate from the following list to get information on that certificate", X509SelectionFlag.MultiSelection);
-            if (collection1.Count == 0)
+            if (collection.Count == 0)
             {
                 return "-1";
             }
-            X509Certificate2 cert1 = new X509Certificate2();
+            X509Certificate2 cert = new X509Certificate2();
 
-            cert1 = collection1[0];
+            cert = collection[0];
 
-            string certdetail = cert1.Subject + "$" + cert1.Issuer + "$" + cert1.SerialNumber + "$" + cert1.Thumbprint + "$" + cert1.NotAfter.ToString() + "$" + cert1.PublicKey;
+            string certdetail = cert.Subject + "$" + cert.Issuer + "$" + cert.SerialNumber + "$" + cert.Thumbprint + "$" + cert.NotAfter.ToString() + "$" + cert.PublicKey;
             return certdetail;
         }
 
