@@ -45,15 +45,13 @@ ComDefaultInterface(typeof(IESignPDF))]
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
 
-                X509Certificate2Collection certificatesx = store.Certificates;
 
                 X509Certificate2Collection fCollection = store.Certificates.Find(X509FindType.FindByThumbprint, thumbPrint, false);
 
                 //This will open a dialog box asking for a certificate
                 X509Certificate2Collection collection = X509Certificate2UI.SelectFromCollection(fCollection,
                     "Test Certificate Select", "Select a certificate from the following list to get information on that certificate", X509SelectionFlag.MultiSelection);
-                X509Certificate2 cert = new X509Certificate2();
-                cert = collection[0];
+                X509Certificate2 cert = collection[0];
                 RSACryptoServiceProvider rsaCryptoProvider = null;
                 foreach (X509Certificate2 x509 in collection)
                 {
@@ -73,14 +71,12 @@ ComDefaultInterface(typeof(IESignPDF))]
 
                 string[] array = Valueoffile.Split('$');
 
-                string result =Valueoffile;
                 string OutputFiles = String.Empty;
                 for ( int i = 0; i <= array.Length - 1 ; i++)
                 {
                 byte[] a = Convert.FromBase64String(array[i].Replace(" ","+"));
                 PdfReader reader = new PdfReader(a);
 
-                    StringBuilder sb = new StringBuilder();
 
                     iTextSharp.text.pdf.AcroFields fields = reader.AcroFields;
 
@@ -100,7 +96,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                         for (int pagenumber =1; pagenumber<=numofpages;pagenumber++)
                         {
                         MyLocationTextExtractionStrategy its= new MyLocationTextExtractionStrategy();
-                        String text2 = iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, pagenumber, its);
+                        iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, pagenumber, its);
                         
                         foreach (var kvp in its.myPoints) {
                             if (caseFlag == 0 && kvp.Text.ToString().Contains("Officer ESign")) {
@@ -175,7 +171,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                         if (signatureNames[0] == "525057556020_SelfAttested")
                         {
                             MyLocationTextExtractionStrategy its= new MyLocationTextExtractionStrategy();
-                            String text2 = iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, 1, its);
+                            iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, 1, its);
                             float Lft = 125;
                             float Rgt = 825;
                             float Bmt = 100;
@@ -233,7 +229,7 @@ ComDefaultInterface(typeof(IESignPDF))]
                         for (int pagenumber =1; pagenumber<=numofpages;pagenumber++)
                             {
                                 MyLocationTextExtractionStrategy its= new MyLocationTextExtractionStrategy();
-                                String text2 = iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, pagenumber, its);
+                                iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, pagenumber, its);
                         
                                 foreach (var kvp in its.myPoints) {
                                     if (kvp.Text.ToString().Contains("Digital ESign of DDO")) {
@@ -304,12 +300,11 @@ ComDefaultInterface(typeof(IESignPDF))]
                     
                     }
                 }    
-                result = OutputFiles;
 
-            return result;
+            return OutputFiles;
             }
                 
-            catch (Exception e)
+            catch (Exception)
             {
                 return "-1";
             }
@@ -381,8 +376,7 @@ ComDefaultInterface(typeof(IESignPDF))]
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
 
-            X509Certificate2Collection certificatesx = store.Certificates;
-            X509Certificate2Collection signcert = certificatesx.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
+            X509Certificate2Collection signcert = store.Certificates.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
 
             X509Certificate2Collection collection = X509Certificate2UI.SelectFromCollection(signcert,
                 "Test Certificate Select", "Select a certificate from the following list to get information on that certificate", X509SelectionFlag.MultiSelection);
@@ -390,9 +384,8 @@ ComDefaultInterface(typeof(IESignPDF))]
             {
                 return "-1";
             }
-            X509Certificate2 cert = new X509Certificate2();
 
-            cert = collection[0];
+            X509Certificate2 cert = collection[0];
 
             string certdetail = cert.Subject + "$" + cert.Issuer + "$" + cert.SerialNumber + "$" + cert.Thumbprint + "$" + cert.NotAfter.ToString() + "$" + cert.PublicKey;
             return certdetail;
