@@ -159,9 +159,7 @@ namespace iTextSharp.text.pdf.security
             string hex = BitConverter.ToString(cms).Replace("-", "");
             Encoding.ASCII.GetBytes(hex, 0, hex.Length, bytes, (int)contentsStart + 1);
 
-            int original = sap.Reader.Bytes.Length;
-            sap.Output.Write(bytes, 0, original);
-            sap.Output.Write(bytes, original, bytes.Length - original);
+            sap.Output.Write(bytes, 0, bytes.Length);
             sap.Output.Close();
         }
 
